@@ -270,7 +270,6 @@ namespace Norberio.DevComm
                 _serial.Parity = Parity.None;
                 _serial.DataBits = 8;
                 _serial.StopBits = StopBits.One;
-                _serial.ReceivedBytesThreshold = 6;
                 _serial.DtrEnable = true;
                 _serial.Handshake = Handshake.None;
                 _serial.ReadTimeout = 5000; // 5000 ms
