@@ -32,8 +32,10 @@ namespace Norberio.DevComm.Example
             Console.WriteLine("USBXpress DLL {0}, driver {1}", _mgr.SilabsDllVer, _mgr.SilabsDriverVer);
 
             _mgr.CommProtocol = (args.Length > 2 && args[2] == "upk300") ? CommMgr.Protocol.UPK300 : CommMgr.Protocol.NETV2;
-            _mgr.ComIndex = index;
-            _mgr.SiUsbDevIndex = index;
+            if (port == CommMgr.CommPort.Serial)
+                _mgr.ComIndex = index;
+            else
+                _mgr.SiUsbDevIndex = index;
             _mgr.RespTimeout = 500;
             try
             {
