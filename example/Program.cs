@@ -7,8 +7,7 @@ namespace Norberio.DevComm.Example
 {
     /// <summary>
     /// Talks to a WB device through CommMgr:
-    ///   mono Example.exe serial comIndex [netv2]
-    ///   mono Example.exe usb devIndex [netv2|upk300]
+    ///   mono Example.exe serial|usb comIndex|devIndex [netv2|upk300]
     /// then sends one command a line read from standard input: dest CMD [payload bytes in hex].
     /// </summary>
     class Program
@@ -21,9 +20,9 @@ namespace Norberio.DevComm.Example
             CommMgr.CommPort port;
             short index;
             if (args.Length < 2 || !Enum.TryParse(args[0], true, out port) || !short.TryParse(args[1], out index) ||
-                (args.Length > 2 && args[2] != "netv2" && !(args[2] == "upk300" && port == CommMgr.CommPort.USB)))
+                (args.Length > 2 && args[2] != "netv2" && args[2] != "upk300"))
             {
-                Console.Error.WriteLine("usage: Example.exe serial <comIndex> [netv2] | usb <devIndex> [netv2|upk300]");
+                Console.Error.WriteLine("usage: Example.exe serial <comIndex> | usb <devIndex> [netv2|upk300]");
                 return 2;
             }
 

@@ -141,7 +141,7 @@ namespace Norberio
                 // calculate checksum
                 byte checksum = 0;
 
-                int end = Size - 1; // il checksum è anche il -1
+                int end = DATA_OFFSET + _header.Size; // il checksum segue il payload
                 for (int i = 0; i < end; i++)
                     checksum = (byte)(checksum ^ _data[i]);
 

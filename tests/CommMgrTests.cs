@@ -78,6 +78,10 @@ namespace Norberio.DevComm.Tests
                 AssertEcho(request, (WBMsg)Exchange(mgr, pkt));
                 Assert.Same(pkt, sent);
                 Assert.Same(pkt, mgr.LastSentMsg);
+
+                mgr.CommProtocol = CommMgr.Protocol.UPK300;
+                Msg id = Exchange(mgr, Upk300Pkt.Create((byte)Upk300Pkt.CMD.ID, null));
+                Assert.Equal(new byte[] { 0x55, 0x49 }, id.Data.Take(2));
             }
             finally
             {
@@ -97,6 +101,7 @@ namespace Norberio.DevComm.Tests
             var replies = new List<WBMsg>();
             var done = new ManualResetEvent(false);
             mgr.Open(CommMgr.CommPort.USB);
+            new CommMgr();   // another instance leaves this one's device open
             try
             {
                 mgr.TxMsg += (s, e) =>
@@ -177,6 +182,28 @@ namespace Norberio.DevComm.Tests
                 Assert.Equal(new[] { true, true, false }, resent);
                 Assert.Equal(new Msg[] { pkt, pkt, pkt }, sent);
                 Assert.Equal(new Msg[] { pkt, pkt, pkt }, timedOut);
+            }
+            finally
+            {
+                mgr.Close();
+            }
+        }
+
+        [Fact]
+        public void Usb_ReplyToResendLetsNextMessageGo()
+        {
+            CommMgr mgr = new CommMgr { SiUsbDevIndex = 0 };
+            var replied = new AutoResetEvent(false);
+            mgr.Open(CommMgr.CommPort.USB);
+            try
+            {
+                Exchange(mgr, NETv2Pkt.Encode(WBMsg.Create(WBMsg.CMD.ECHO, 1, null)));
+                mgr.RxMsg += (s, e) => replied.Set();
+                Assert.True(mgr.ResendLastMsg());
+                Assert.True(replied.WaitOne(Wait), "no reply to the resend");
+
+                WBMsg next = WBMsg.Create(WBMsg.CMD.STATUS, 1, new byte[] { 0x01 });
+                AssertEcho(next, (WBMsg)Exchange(mgr, NETv2Pkt.Encode(next)));
             }
             finally
             {

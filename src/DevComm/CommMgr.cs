@@ -193,10 +193,9 @@ namespace Norberio.DevComm
         private int _siUsbDevIndex;
         private Protocol _protocol;
         /// <summary>
-        /// This field is static, so every CommMgr shares one USB handle. A value of 0 means closed,
-        /// as IsOpen shows.
+        /// Each CommMgr keeps its own USB handle. A value of 0 means closed, as IsOpen shows.
         /// </summary>
-        private static UInt32 _hSiUSBDevice;
+        private UInt32 _hSiUSBDevice;
         private Status _status;
         private Thread readSerialThread;
         private Thread readSiUSBThread;
@@ -463,8 +462,16 @@ namespace Norberio.DevComm
             switch (_commPort)
             {
             case CommPort.Serial:
-                // send the packet
-                _serial.Write(msg.Data, 0, (int)msg.Size);
+                // send the packet; a failed write closes the response window before it throws
+                try
+                {
+                    _serial.Write(msg.Data, 0, (int)msg.Size);
+                }
+                catch
+                {
+                    StopTimer();
+                    throw;
+                }
                 Trace.WriteLine("TX (ser): " + msg.ToString());
                 break;
             case CommPort.USB:
@@ -537,10 +544,6 @@ namespace Norberio.DevComm
             {
                 _sendTry++;
                 Send(_lastSentMsg);
-                // Cleared after Send sets it, so the USB read thread swallows the first reply
-                // after a resend instead of advancing the queue. The next reply then calls
-                // ContinueSend.
-                _continueSend = false;
                 Trace.WriteLine(String.Format("Resend ({0}): {1}", _sendTry, _lastSentMsg.ToString()));
                 return true;
             }
@@ -604,9 +607,8 @@ namespace Norberio.DevComm
                     int toread = _serial.BytesToRead;
                     if (toread > 0)
                     {
-                        // At most 256 bytes fit in buffer. toread above 256 throws, and the catch
-                        // below turns that into a resend.
-                        _serial.Read(buffer, 0, toread);
+                        // At most 256 bytes fit in buffer; the rest is read on the next pass.
+                        toread = _serial.Read(buffer, 0, Math.Min(toread, buffer.Length));
                         // Trace the received message
                         string strbuf = "";
                         for (int i = 0; i < toread; i++)
@@ -615,9 +617,9 @@ namespace Norberio.DevComm
                         }
                         Trace.WriteLine("RX (ser): " + strbuf);
                         int pktpos = 0;
-                        // pktpos is advanced by Decode. The loop depends on Decode moving it
-                        // forward on every call, including calls that return null, or this loop
-                        // never ends.
+                        // pktpos is advanced by Decode, or set to the end under UPK300. The loop
+                        // depends on it moving forward on every pass, including passes that give
+                        // null, or this loop never ends.
                         while (pktpos < toread)
                         {
                             Msg rxmsg = null;
@@ -626,9 +628,10 @@ namespace Norberio.DevComm
                             case Protocol.NETV2:
                                 rxmsg = netv2RxPkt.Decode(buffer, toread, ref pktpos);
                                 break;
-                            // Under UPK300 nothing is decoded on serial and pktpos never moves, so
-                            // this protocol must only be used over USB.
+                            // Under UPK300 the whole read is one packet, as on USB.
                             case Protocol.UPK300:
+                                rxmsg = new Upk300Pkt(buffer, toread);
+                                pktpos = toread;
                                 break;
                             }
 
@@ -636,8 +639,12 @@ namespace Norberio.DevComm
                             {
                                 OnRxMsg(rxmsg);
                                 // The serial path calls ContinueSend after every decoded message
-                                // and ignores _continueSend, unlike the USB path.
-                                ContinueSend();
+                                // and ignores _continueSend, unlike the USB path. The lock keeps
+                                // it from racing with SendMsg.
+                                lock (this)
+                                {
+                                    ContinueSend();
+                                }
                             }
                         }
                     }
@@ -711,12 +718,15 @@ namespace Norberio.DevComm
                             if (rxmsg != null)
                             {
                                 OnRxMsg(rxmsg);
-                                // _continueSend is false after a timeout or a resend. The first
+                                // _continueSend is false after a timeout until the next send. A
                                 // reply that arrives in that state only re-arms the flag and does
                                 // not dequeue the next message.
                                 if (_continueSend == true)
                                 {
-                                    ContinueSend();
+                                    lock (this)
+                                    {
+                                        ContinueSend();
+                                    }
                                 }
                                 else
                                 {
@@ -882,7 +892,7 @@ namespace Norberio.DevComm
                     }
                     break;
                 case CommPort.USB:
-                    // USB counts as open when the shared handle is nonzero.
+                    // USB counts as open when the handle is nonzero.
                     open = (_hSiUSBDevice != 0) ? true : false;
                     break;
                 default:
