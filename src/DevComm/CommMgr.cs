@@ -475,15 +475,15 @@ namespace Norberio.DevComm
                 Trace.WriteLine("TX (ser): " + msg.ToString());
                 break;
             case CommPort.USB:
-                int rx_size = 0;
+                int tx_size = 0;
                 // USB sends the whole Data array, while serial sends only msg.Size bytes.
                 // Data.Length and Size must match for both ports to put the same bytes on the
                 // wire.
-                int ret = SLUSBXpressDLL.SI_Write(_hSiUSBDevice, ref msg.Data[0], msg.Data.Length, ref rx_size, 0);
+                int ret = SLUSBXpressDLL.SI_Write(_hSiUSBDevice, ref msg.Data[0], msg.Data.Length, ref tx_size, 0);
                 Trace.WriteLine("TX (upk): " + msg.ToString());
                 // A short write counts as a failure, just like a non-success return, and throws to
                 // the caller.
-                if ((ret != SLUSBXpressDLL.SI_SUCCESS) || (rx_size != msg.Data.Length))
+                if ((ret != SLUSBXpressDLL.SI_SUCCESS) || (tx_size != msg.Data.Length))
                 {
                     StopTimer();
                     throw new System.Exception("Can't send UPK300 packet over USB");
@@ -681,7 +681,7 @@ namespace Norberio.DevComm
             Msg rxmsg;
             int ret;
             UInt32 rxAvail = 0;
-            UInt32 unknown = 0;
+            UInt32 queueStatus = 0;
 
             NETv2Pkt netv2RxPkt = new NETv2Pkt();
             while (true)
@@ -690,7 +690,7 @@ namespace Norberio.DevComm
                 {
                     // The second value is the queue status, which is not used. Only a nonzero byte
                     // count starts a read.
-                    ret = SLUSBXpressDLL.SI_CheckRXQueue(_hSiUSBDevice, ref rxAvail, ref unknown);
+                    ret = SLUSBXpressDLL.SI_CheckRXQueue(_hSiUSBDevice, ref rxAvail, ref queueStatus);
                     if ((ret == SLUSBXpressDLL.SI_SUCCESS) && (rxAvail != 0))
                     {
                         // Reads at most 64 bytes per pass, the size of rcvBuf. Each read is
