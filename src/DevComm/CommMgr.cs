@@ -465,7 +465,7 @@ namespace Norberio.DevComm
                 // send the packet; a failed write closes the response window before it throws
                 try
                 {
-                    _serial.Write(msg.Data, 0, (int)msg.Size);
+                    _serial.Write(msg.Data, 0, msg.Size);
                 }
                 catch
                 {
@@ -893,7 +893,7 @@ namespace Norberio.DevComm
                     break;
                 case CommPort.USB:
                     // USB counts as open when the handle is nonzero.
-                    open = (_hSiUSBDevice != 0) ? true : false;
+                    open = _hSiUSBDevice != 0;
                     break;
                 default:
                     break;
@@ -910,7 +910,7 @@ namespace Norberio.DevComm
             {
                 // The value is in ms. Changing it while a reply is pending also changes the
                 // running window.
-                _timer.Interval = (double)value;
+                _timer.Interval = value;
             }
             get
             {
