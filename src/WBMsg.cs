@@ -54,7 +54,7 @@ namespace Norberio
 
                 _cmd = cmd;
 
-                _data[5] = (byte)_cmd;
+                _data[WBMsgHeader.SIZE] = (byte)_cmd;
 
                 if (payload != null)
                 {
@@ -81,7 +81,7 @@ namespace Norberio
                     _data[i] = data[i];
 
                 _header = new WBMsgHeader(_data[0], _data[1], _data[2], _data[3], _data[4]);
-                _cmd = (CMD)_data[5];
+                _cmd = (CMD)_data[WBMsgHeader.SIZE];
 
                 _payload = new Byte[_header.Size];
 

@@ -696,7 +696,7 @@ namespace Norberio.DevComm
                         // Reads at most 64 bytes per pass, the size of rcvBuf. Each read is
                         // decoded on its own, so a packet split across two reads is seen as two
                         // pieces.
-                        SLUSBXpressDLL.SI_Read(_hSiUSBDevice, ref rcvBuf[0], 64, ref rx_size, 0);
+                        SLUSBXpressDLL.SI_Read(_hSiUSBDevice, ref rcvBuf[0], rcvBuf.Length, ref rx_size, 0);
                         if (rx_size > 0)
                         {
                             string strbuffer = "";
@@ -762,7 +762,7 @@ namespace Norberio.DevComm
         public string[] FindSiUSBDevices()
         {
             int numdev = 0;
-            StringBuilder serialNumber = new StringBuilder(256);
+            StringBuilder serialNumber = new StringBuilder(SLUSBXpressDLL.SI_MAX_DEVICE_STRLEN);
             string[] res = null;
             try
             {
@@ -774,8 +774,7 @@ namespace Norberio.DevComm
                     res = new string[numdev];
                     for (int i = 0; i < numdev; i++)
                     {
-                        // One StringBuilder is reused for every device. Its capacity of 256
-                        // matches SI_MAX_DEVICE_STRLEN.
+                        // One StringBuilder is reused for every device.
                         stat = SLUSBXpressDLL.SI_GetProductString(i, serialNumber, SLUSBXpressDLL.SI_RETURN_SERIAL_NUMBER);
                         res[i] = serialNumber.ToString();
                     }
